@@ -1,0 +1,16 @@
+using System.IO.Compression;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
+
+namespace EclipseLauncher;
+
+public record InstallProgress(string Label, double Percent);
+
+public record RepairResult(int FilesChecked, int FilesRepaired, long BytesDownloaded)
+{
+    /// <summary>
+    /// True when the repair pass found nothing to repair.
+    /// </summary>
+    public bool FoundNothing => FilesRepaired == 0;
+}
