@@ -13,10 +13,16 @@ namespace EclipseLauncher;
 /// </summary>
 public class PatcherService
 {
-    private const string ManifestUrl = "https://landeto.example/launcher/manifest.json";
-    private const string InstallManifestUrl = "https://landeto.example/launcher/install.json";
-    private const string StatusUrl = "https://landeto.example/status.json";
-    private const string NewsUrl = "https://landeto.example/news.json";
+    // LAUNCHER_SERVER_URL, read at each fetch, takes the place of the base, e.g. http://127.0.0.1:8080.
+    private static string ServerBase =>
+        Environment.GetEnvironmentVariable("LAUNCHER_SERVER_URL") is { Length: > 0 } url
+            ? url.TrimEnd('/')
+            : "https://landeto.example";
+
+    private static string ManifestUrl => ServerBase + "/launcher/manifest.json";
+    private static string InstallManifestUrl => ServerBase + "/launcher/install.json";
+    private static string StatusUrl => ServerBase + "/status.json";
+    private static string NewsUrl => ServerBase + "/news.json";
 
     // One connection pool for every request. Timeouts are applied per call: a shared one on
     // HttpClient would also cap multi-gigabyte downloads.

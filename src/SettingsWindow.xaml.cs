@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using Microsoft.Win32;
@@ -178,6 +179,6 @@ public partial class SettingsWindow : Window
         if (parts.Length != 2) return;
 
         ClientConfig.SetConfigValues(wowPath,
-            ("gxResolution", $"{parts[0]}x{parts[1]}"));
+            new[] { ("gxResolution", $"{parts[0]}x{parts[1]}") });
     }
 }
