@@ -52,6 +52,13 @@ public partial class SettingsWindow : Window
     /// </summary>
     private void Browse_Click(object sender, RoutedEventArgs e)
     {
+        var folder = BrowseForClientFolder();
+        if (folder is not null) WowPathBox.Text = folder;
+    }
+
+    /// <summary>The folder of the WoW.exe the player picks, or null when the dialog is closed.</summary>
+    public static string? BrowseForClientFolder()
+    {
         var dialog = new OpenFileDialog
         {
             Title = "Select WoW.exe",
@@ -60,10 +67,9 @@ public partial class SettingsWindow : Window
             RestoreDirectory = true
         };
 
-        if (dialog.ShowDialog() != true) return;
+        if (dialog.ShowDialog() != true) return null;
 
-        var folder = Path.GetDirectoryName(dialog.FileName);
-        if (folder is not null) WowPathBox.Text = folder;
+        return Path.GetDirectoryName(dialog.FileName);
     }
 
     private void ClearCache_Click(object sender, RoutedEventArgs e)
