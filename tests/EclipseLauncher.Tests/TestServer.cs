@@ -1,5 +1,7 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 
 // Every test that sets LAUNCHER_SERVER_URL or the working directory shares the process with the others.
@@ -11,7 +13,7 @@ namespace EclipseLauncher.Tests;
 /// A server on 127.0.0.1 that answers the paths it is given and 404 for the rest, and points the
 /// launcher at itself through LAUNCHER_SERVER_URL while it lives.
 /// </summary>
-sealed class TestServer : IDisposable
+public sealed class TestServer : IDisposable
 {
     readonly HttpListener _listener = new();
     readonly Dictionary<string, Action<HttpListenerContext>> _routes = new();
@@ -73,7 +75,8 @@ sealed class TestServer : IDisposable
             }
             catch
             {
-                // A handler that aborted the response has nothing left to close.
+                // A handler that failed, or aborted the response itself, cuts the connection.
+                ctx.Response.Abort();
             }
         }
     }
@@ -82,5 +85,45 @@ sealed class TestServer : IDisposable
     {
         Environment.SetEnvironmentVariable("LAUNCHER_SERVER_URL", null);
         _listener.Close();
+    }
+}
+
+static class Bytes
+{
+    public static string Sha(byte[] data) => Convert.ToHexString(SHA256.HashData(data));
+
+    public static string Sha(string text) => Sha(Encoding.UTF8.GetBytes(text));
+
+    /// <summary>A zip whose entries hold the given texts.</summary>
+    public static byte[] Zip(params (string Name, string Text)[] entries)
+    {
+        var buffer = new MemoryStream();
+        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create))
+            foreach (var (name, text) in entries)
+                using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
+                    writer.Write(text);
+        return buffer.ToArray();
+    }
+}
+
+/// <summary>
+/// A test's own server, and a temporary folder that is the working directory while the test runs,
+/// so that settings.json and launcher.log land there.
+/// </summary>
+public abstract class InTempFolder : IDisposable
+{
+    readonly string _previous = Environment.CurrentDirectory;
+    protected readonly TestServer Server = new();
+    protected readonly string Root = Directory.CreateTempSubdirectory().FullName;
+
+    protected InTempFolder() => Environment.CurrentDirectory = Root;
+
+    protected string At(string path) => Path.Combine(Root, path);
+
+    public void Dispose()
+    {
+        Server.Dispose();
+        Environment.CurrentDirectory = _previous;
+        Directory.Delete(Root, true);
     }
 }
