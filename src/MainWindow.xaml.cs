@@ -246,17 +246,16 @@ public partial class MainWindow : Window
             "Repair client", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
-    private IProgress<InstallProgress> InstallProgressBar() => new Progress<InstallProgress>(p =>
+    private void ShowProgress(InstallProgress p)
     {
         ProgressText.Text = p.Label;
         ProgressMeter.Value = p.Percent;
-    });
+    }
 
-    private IProgress<(long Downloaded, long Total)> DownloadProgress(string label)
-    {
-        var bar = InstallProgressBar();
-        return new Progress<(long Downloaded, long Total)>(p => bar.Report(new InstallProgress(
+    private IProgress<InstallProgress> InstallProgressBar() => new Progress<InstallProgress>(ShowProgress);
+
+    private IProgress<(long Downloaded, long Total)> DownloadProgress(string label) =>
+        new Progress<(long Downloaded, long Total)>(p => ShowProgress(new InstallProgress(
             $"{label}  -  {p.Downloaded / (1024.0 * 1024):F0} / {p.Total / (1024.0 * 1024):F0} MB",
             p.Total > 0 ? (double)p.Downloaded / p.Total : 0)));
-    }
 }
