@@ -38,8 +38,8 @@ namespace EclipseLauncher
                     throw new IOException($"'{targetRoot}' is not a usable install folder. Pick a full path such as C:\\Games\\Eclipse.");
             }
 
-            // Runs before any state is loaded or anything is downloaded, so a drive that is too
-            // small is refused before a single byte is fetched.
+            // Runs before anything is downloaded, so a drive that is too small is refused before a
+            // single byte is fetched.
             CheckFreeSpace(install, targetRoot);
 
             var state = InstallState.Load(targetRoot);
@@ -134,9 +134,14 @@ namespace EclipseLauncher
         static void CheckFreeSpace(InstallManifest install, string targetRoot)
         {
             // Room for one part on top of the extracted client, since only one part is on disk at
-            // a time. For 20 GB in total with a largest part of 2 GB, 22 GB must be free.
+            // a time. For 20 GB in total with a largest part of 2 GB, 22 GB must be free. Parts a
+            // resumed install has already extracted take up their room already.
             long largestPart = install.Archives.Count > 0 ? install.Archives.Max(a => a.Size) : 0;
-            long required = install.TotalSize + largestPart;
+            var extracted = InstallState.Load(targetRoot).Extracted;
+            long onDisk = install.Archives
+                .Where(a => extracted.TryGetValue(a.Name, out var sha) && sha.Equals(a.Sha256, StringComparison.OrdinalIgnoreCase))
+                .Sum(a => a.Files.Sum(f => f.Size));
+            long required = install.TotalSize - onDisk + largestPart;
 
             long free;
             try
@@ -235,7 +240,7 @@ namespace EclipseLauncher
         // Re-syncs an existing client to the currently published files without starting over.
         //
         // Every file the server says should be there is hashed: the base files listed in the
-        // install manifest, then the files listed in the patch manifest.
+        // install manifest that no patch replaces, then the files listed in the patch manifest.
         //
         // A part has to be downloaded as a whole, but only the entries that are wrong are
         // extracted from it, and a part holding nothing wrong is not downloaded at all. Every
@@ -277,13 +282,17 @@ namespace EclipseLauncher
                 }
             }
 
+            // A base file that a patch replaces is checked against the patch below instead, so
+            // repair never puts the older base copy back over it.
+            var patched = patch.Files.Select(f => f.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
+
             var badBase = new List<InstallFile>();
             foreach (var archive in install.Archives)
             {
                 foreach (var file in archive.Files)
                 {
                     ct.ThrowIfCancellationRequested();
-                    if (!await MatchesAsync(PatcherService.ResolveUnderRoot(clientRoot, file.Path), file.Sha256))
+                    if (!patched.Contains(file.Path) && !await MatchesAsync(PatcherService.ResolveUnderRoot(clientRoot, file.Path), file.Sha256))
                         badBase.Add(file);
                     Checked(file.Path);
                 }

@@ -64,8 +64,10 @@ public class InstallTests : InTempFolder
         Server.Serve("/files/patch.MPQ", "patch");
         var patch = new PatchManifest
         {
-            Files = { new PatchFile { Path = "Data/patch.MPQ", Url = Server.BaseUrl + "/files/patch.MPQ", Sha256 = Bytes.Sha("patch") } }
+            Files = { new PatchFile { Path = "Data/patch.MPQ", Url = Server.BaseUrl + "/files/patch.MPQ", Sha256 = Bytes.Sha("patch") },
+                      new PatchFile { Path = "Data/enUS/locale.MPQ", Url = Server.BaseUrl + "/files/locale.MPQ", Sha256 = Bytes.Sha("locale v2") } }
         };
+        File.WriteAllText(At("Data/enUS/locale.MPQ"), "locale v2");
         File.WriteAllText(At("Data/patch.MPQ"), "stale");
         File.WriteAllText(At("Data/common.MPQ"), "broken");
         File.Delete(At("Data/speech.MPQ"));
@@ -79,8 +81,9 @@ public class InstallTests : InTempFolder
         Assert.Equal("common", File.ReadAllText(At("Data/common.MPQ")));
         Assert.Equal("speech", File.ReadAllText(At("Data/speech.MPQ")));
         Assert.Equal("patch", File.ReadAllText(At("Data/patch.MPQ")));
+        Assert.Equal("locale v2", File.ReadAllText(At("Data/enUS/locale.MPQ")));
         Assert.Equal(untouched, File.GetLastWriteTimeUtc(At("WoW.exe")));
-        Assert.Equal((5, 3), (result.FilesChecked, result.FilesRepaired));
+        Assert.Equal((6, 3), (result.FilesChecked, result.FilesRepaired));
         Assert.False(result.FoundNothing);
 
         Server.Requests.Clear();
