@@ -38,10 +38,6 @@ namespace EclipseLauncher
                     throw new IOException($"'{targetRoot}' is not a usable install folder. Pick a full path such as C:\\Games\\Eclipse.");
             }
 
-            // Runs before anything is downloaded, so a drive that is too small is refused before a
-            // single byte is fetched.
-            CheckFreeSpace(install, targetRoot);
-
             var state = InstallState.Load(targetRoot);
             if (state.Version != install.Version)
             {
@@ -68,6 +64,10 @@ namespace EclipseLauncher
             int already = install.Archives.Count - todo.Count;
             if (already > 0)
                 Log.Info($"Resuming install: {already} of {install.Archives.Count} part(s) already extracted");
+
+            // Runs before anything is downloaded, so a drive that is too small is refused before a
+            // single byte is fetched.
+            CheckFreeSpace(install, todo, targetRoot);
 
             // Only the remaining parts count toward the total, so a resumed install starts its
             // progress at zero over the smaller amount.
@@ -131,16 +131,13 @@ namespace EclipseLauncher
             }
         }
 
-        static void CheckFreeSpace(InstallManifest install, string targetRoot)
+        static void CheckFreeSpace(InstallManifest install, List<InstallArchive> todo, string targetRoot)
         {
             // Room for one part on top of the extracted client, since only one part is on disk at
             // a time. For 20 GB in total with a largest part of 2 GB, 22 GB must be free. Parts a
             // resumed install has already extracted take up their room already.
             long largestPart = install.Archives.Count > 0 ? install.Archives.Max(a => a.Size) : 0;
-            var extracted = InstallState.Load(targetRoot).Extracted;
-            long onDisk = install.Archives
-                .Where(a => extracted.TryGetValue(a.Name, out var sha) && sha.Equals(a.Sha256, StringComparison.OrdinalIgnoreCase))
-                .Sum(a => a.Files.Sum(f => f.Size));
+            long onDisk = install.Archives.Except(todo).Sum(a => a.Files.Sum(f => f.Size));
             long required = install.TotalSize - onDisk + largestPart;
 
             long free;
