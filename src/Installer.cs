@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 
 namespace EclipseLauncher;
 
-public record InstallProgress(string Label, double Percent);
+public record InstallProgress(string Label, double Fraction);
 
 public record RepairResult(int FilesChecked, int FilesRepaired, long BytesDownloaded)
 {

@@ -249,7 +249,7 @@ public partial class MainWindow : Window
     private void ShowProgress(InstallProgress p)
     {
         ProgressText.Text = p.Label;
-        ProgressMeter.Value = p.Percent;
+        ProgressMeter.Value = p.Fraction;
     }
 
     private IProgress<InstallProgress> InstallProgressBar() => new Progress<InstallProgress>(ShowProgress);
