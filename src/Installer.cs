@@ -1,8 +1,3 @@
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-
 namespace EclipseLauncher;
 
 public record InstallProgress(string Label, double Fraction);
