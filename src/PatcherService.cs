@@ -23,8 +23,7 @@ public class PatcherService
     private static string StatusUrl => ServerBase + "/status.json";
     private static string NewsUrl => ServerBase + "/news.json";
 
-    // One connection pool for every request. Timeouts are applied per call: a shared one on
-    // HttpClient would also cap multi-gigabyte downloads.
+    // One connection pool for every request.
     //
     // The no-cache headers travel on every request so that caches along the way do not hand back
     // a stale copy.
